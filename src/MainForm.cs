@@ -75,7 +75,6 @@ namespace Galteren
                 await InitWeb();
             };
             FormClosing += delegate { Account.Stop(); KillAll(); };
-            DpiChanged += delegate { };
         }
 
         // Drop shadow (CS_DROPSHADOW) and taskbar minimize (WS_MINIMIZEBOX) for the borderless window.

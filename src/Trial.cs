@@ -189,7 +189,7 @@ internal static class Trial {
         } catch (Exception e) { Log("reminder failed: " + e.Message); }
     }
 
-    static int RunEngine(string cmd, string a1, string a2, string a3) {
+    internal static int RunEngine(string cmd, string a1, string a2, string a3) {
         int ok = 0; string err = null;
         string engine = Path.Combine(Program.Bin, "engine.ps1");
         if (!File.Exists(engine)) throw new Exception("engine.ps1 is missing.");
