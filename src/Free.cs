@@ -168,6 +168,11 @@ namespace Galteren {
         static void ClaimStart(MainForm f, string lang, bool open) {
             string claim = ClaimSecret(open);
             if (claim.Length == 0) return;
+            CancellationTokenSource c;
+            // Starting a poll cancels the previous one. c is kept locally so this loop watches its
+            // own token, not a later one. It is set before the buy page opens, so a Stop
+            // sent while that is under way still ends this poll.
+            lock (Gate) { if (poll != null) poll.Cancel(); poll = c = new CancellationTokenSource(); }
             if (open) {
                 string[] ok = { "en", "tr", "de", "fr", "az", "ru" };
                 // Only listed languages go into the URL path. The raw lang is still sent in the
@@ -180,10 +185,6 @@ namespace Galteren {
                 try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
                 Ev("claim_open", -1);
             }
-            CancellationTokenSource c;
-            // Starting a poll cancels the previous one. c is kept locally so this loop watches its
-            // own token, not a later one.
-            lock (Gate) { if (poll != null) poll.Cancel(); poll = c = new CancellationTokenSource(); }
             // Polls every 5 s for up to 30 min, about 360 requests at most.
             var end = DateTime.UtcNow.AddMinutes(30);
             bool asked = false;
