@@ -88,7 +88,7 @@ namespace Galteren.Tests
     {
         Process proc;
         readonly List<Dictionary<string, object>> got = new List<Dictionary<string, object>>();
-        int port, job;
+        int port, job, mark;   // mark: messages seen before the last post
 
         public App Start()
         {
@@ -123,6 +123,7 @@ namespace Galteren.Tests
 
         public void Post(object o)
         {
+            lock (got) mark = got.Count;
             using (var wc = new WebClient()) wc.UploadString("http://127.0.0.1:" + port + "/__post", J.Serialize(o));
         }
         public void Op(string op, object extra = null)
@@ -132,13 +133,13 @@ namespace Galteren.Tests
             Post(m);
         }
 
-        // The first message from now on (or already seen, when all is set) that fits.
+        // The first message since the last post (or ever, when all is set) that fits.
         public Dictionary<string, object> Wait(Func<Dictionary<string, object>, bool> fits, int seconds = 60, bool all = false)
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);
             lock (got)
             {
-                int from = all ? 0 : got.Count;
+                int from = all ? 0 : mark;
                 while (true)
                 {
                     for (; from < got.Count; from++) if (fits(got[from])) return got[from];
