@@ -1,6 +1,7 @@
 #!/bin/sh
 # GALTEREN V2 on Linux: ./run.sh test  builds and runs every test; ./run.sh start  starts the
-# UI-test build under Xvfb with the stand-ins from stubs/. Installs what a clean machine lacks.
+# UI-test build under Xvfb with the stand-ins from stubs/; ./run.sh engine CMD runs the engine
+# directly. Installs what a clean machine lacks.
 set -e
 cd "$(dirname "$0")"
 ROOT=$(pwd)
@@ -26,15 +27,20 @@ test)
     cd stubs/powershell
     xvfb-run -a mono "$runner" "$ROOT/out/tests/GALTEREN_V2.Tests.dll" -parallel none -noshadow
     ;;
-start)
-    shift
+start|engine)
+    cmd=$1; shift
     need
     export GALTEREN_WINSTATE="${GALTEREN_WINSTATE:-$ROOT/out/winstate.json}"
+    if [ "$cmd" = engine ]; then
+        # The engine run directly, behind the gate, on the UI-test build's data folder.
+        export GALTEREN_DIR="${XDG_DATA_HOME:-$HOME/.local/share}/GALTEREN_UITEST"
+        exec pwsh -NoLogo -NoProfile -File out/uitest/engine.ps1 -Cmd "$@"
+    fi
     export GALTEREN_API=http://127.0.0.1:${API_PORT:-8790} GALTEREN_GATE=1 GALTEREN_WV2_PORT=${PAGE_PORT:-8791}
     python3 stubs/server/server.py "${API_PORT:-8790}" stubs/server/data.json &
     trap 'kill $! 2>/dev/null' EXIT
     cd stubs/powershell
     xvfb-run -a mono "$ROOT/out/uitest/GALTEREN_V2_UITEST.exe" "$@"
     ;;
-*) echo "usage: ./run.sh test | start"; exit 2 ;;
+*) echo "usage: ./run.sh test | start [SWITCH...] | engine CMD [ARG...]"; exit 2 ;;
 esac

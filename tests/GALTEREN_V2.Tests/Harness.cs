@@ -31,6 +31,8 @@ namespace Galteren.Tests
             var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.Combine(Root, "stubs", "powershell") };
             psi.EnvironmentVariables["HOME"] = Home;
             psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, "data");
+            // pwsh's cache outlives a test (spares end after it), so it stays out of Home.
+            psi.EnvironmentVariables["XDG_CACHE_HOME"] = Path.Combine(Path.GetTempPath(), "galteren-test-cache");
             psi.EnvironmentVariables["GALTEREN_WINSTATE"] = WinState;
             psi.EnvironmentVariables["GALTEREN_GATE"] = "1";
             psi.EnvironmentVariables["GALTEREN_API"] = Api;
