@@ -11,10 +11,8 @@ need() {
         apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete xvfb xauth >/dev/null
     fi
     [ -x .tools/pwsh ] || dotnet tool install --tool-path .tools PowerShell --version 7.6.10 >/dev/null
-    dotnet build src/GALTEREN_V2.csproj -nologo -v q
     # Stand-ins: pwsh behind the powershell.exe shim, reg and schtasks on PATH.
     export PATH="$ROOT/.tools:$ROOT/stubs/windows:$PATH"
-    export DOTNET_ROOT="${DOTNET_ROOT:-$(dirname "$(readlink -f "$(command -v dotnet)")")}"
     # Trial.cs names the shim with backslashes; Mono looks for a file of that very name.
     ln -sf WindowsPowerShell/v1.0/powershell.exe 'stubs/powershell/WindowsPowerShell\v1.0\powershell.exe'
 }
@@ -22,7 +20,7 @@ need() {
 case "$1" in
 test)
     need
-    dotnet build tests/GALTEREN_V2.Tests/GALTEREN_V2.Tests.csproj -nologo -v q
+    dotnet build tests/GALTEREN_V2.Tests/GALTEREN_V2.Tests.csproj -nologo -v q   # builds the program too
     runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
     cd stubs/powershell
     xvfb-run -a mono "$runner" "$ROOT/out/tests/GALTEREN_V2.Tests.dll" -parallel none -noshadow
@@ -30,6 +28,7 @@ test)
 start|engine)
     cmd=$1; shift
     need
+    dotnet build src/GALTEREN_V2.csproj -nologo -v q
     export GALTEREN_WINSTATE="${GALTEREN_WINSTATE:-$ROOT/out/winstate.json}"
     if [ "$cmd" = engine ]; then
         # The engine run directly, behind the gate, on the UI-test build's data folder.

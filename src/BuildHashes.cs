@@ -11,7 +11,7 @@ namespace Galteren {
         /// </summary>
         public static readonly string[][] Files = {
             new[] { "engine.ps1", "529df2d09bc43bf3bae4f1a154326dad9100a6c9a3e56b93f23bc476ccf94df0" },
-            new[] { "ui\\index.html", "1e2bfeaa5e92bc135bf90fa3a2a22c8edcf500fc08921876b63cf8ae52d95270" },
+            new[] { "ui\\index.html", "074b7e94dc3b537ed69fa6937b30dadaddcb6de30a41ab169a5e0771f791cc89" },
         };
     }
 }

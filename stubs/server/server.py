@@ -1,16 +1,16 @@
 #!/usr/bin/env python3
 # Stand-in for the galteren.com API (sign-in, licence, billing, notices, updates), used on this
 # machine only. It answers as an unpaid site: licence keys and trials are refused, claims stay
-# pending. Only the test-only /test/* routes can mark a user or a claim paid.
+# pending. Only the test-only /test/paid route can mark a user or a claim paid.
 # Usage: python3 stubs/server/server.py PORT DATAFILE   (binds 127.0.0.1 only)
 # Users, affiliate codes, notices and the update answer come from DATAFILE; the rest is in memory.
-import html, json, os, re, secrets, sys, threading, time
+import html, json, re, secrets, sys, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
 PORT, DATA = int(sys.argv[1]), json.load(open(sys.argv[2], encoding="utf-8"))
 USERS = DATA.get("users", [])
-CODE_TTL = float(os.environ.get("CODE_TTL", "600"))  # device codes live 10 min; tests may shorten
+CODE_TTL = 600  # device codes live 10 min
 PRICE = 2.50
 L = threading.Lock()  # one lock for all state: handlers run on their own threads
 tokens = {}    # token -> {"email", "hw"}
@@ -19,7 +19,6 @@ seats = {}     # email -> {"holder": hw, "pcs": [{hw, label}]}
 paid = set()   # emails with V2 (only /test/paid adds)
 claims = {}    # paid claim secret -> email
 reads = {}     # email -> set of read notice ids
-events, reports = [], []
 
 
 def user(email):
@@ -112,7 +111,6 @@ def r_offer(h, b):
 
 
 def r_ev(h, b):
-    events.append(dict(b, at=time.time()))
     return 200, {"ok": True}
 
 
@@ -187,7 +185,6 @@ def r_notices_read(h, b, u, t):
 
 
 def r_report(h, b, u, t):
-    reports.append(dict(b, email=u["email"], at=time.time()))
     return 200, {"ok": True}
 
 
@@ -239,8 +236,6 @@ class H(BaseHTTPRequestHandler):
         with L:
             if u.path == "/app/confirm":
                 return self.send(*self.confirm(q), ctype="text/html; charset=utf-8")
-            if u.path == "/test/state":
-                return self.send(200, {"events": events, "reports": reports})
         self.send(405 if u.path.startswith("/api/app/") else 404,
                   {"error": "Use POST." if u.path.startswith("/api/app/") else "Not found."})
 

@@ -141,10 +141,7 @@ namespace Galteren.Tests
                 File.WriteAllText(applied, "[\"gamedvr\"]");
                 app.Start();
                 app.Op("claim", new { lang = "en" });
-                // The poll starts after the buy page is opened and "claim_open" is reported; a stop
-                // sent before that is lost (Free.ClaimStart makes its token only then).
-                for (int i = 0; i < 100 && !Get(server.Url + "/test/state").Contains("claim_open"); i++) Thread.Sleep(100);
-                Thread.Sleep(500);
+                for (int i = 0; i < 100 && !File.Exists(claimFile); i++) Thread.Sleep(100);
                 string claim = (string)Box.J.Deserialize<Dictionary<string, object>>(File.ReadAllText(claimFile))["t"];
                 app.Op("claim-stop");
                 server.Post("/test/paid", new { claim });
@@ -251,25 +248,23 @@ namespace Galteren.Tests
             return St(app, "password", new { email = "demo@example.com", password = "demo1234" }, s => (bool)s["signed"]);
         }
 
-        // Sends an op and returns the first fitting message that came after it.
-        static Dictionary<string, object> Ask(App app, string op, object extra, Func<Dictionary<string, object>, bool> fits, int seconds = 60)
-        {
-            app.Op(op, extra);
-            return app.Wait(fits, seconds);
-        }
+        // Sends an op and returns the first acct message of that kind (or state) that came after it.
         static Dictionary<string, object> Ev(App app, string op, object extra, string ev)
         {
-            return Ask(app, op, extra, m => App.S(m, "type") == "acct" && App.S(m, "ev") == ev);
+            app.Op(op, extra);
+            return app.Ev(ev);
         }
         static Dictionary<string, object> St(App app, string op, object extra = null, Func<Dictionary<string, object>, bool> fits = null, int seconds = 60)
         {
-            return (Dictionary<string, object>)Ask(app, op, extra, m => App.S(m, "ev") == "state" && (fits == null || fits((Dictionary<string, object>)m["state"])), seconds)["state"];
+            app.Op(op, extra);
+            return app.State(fits, seconds);
         }
 
         // id -> read, from a fresh notices list.
         static Dictionary<string, bool> Notices(App app)
         {
-            var m = Ask(app, "notices", null, x => App.S(x, "type") == "notices");
+            app.Op("notices");
+            var m = app.Wait(x => App.S(x, "type") == "notices");
             return ((ArrayList)m["items"]).Cast<Dictionary<string, object>>().ToDictionary(n => (string)n["id"], n => (bool)n["read"]);
         }
 

@@ -13,7 +13,6 @@ namespace Galteren.Tests
     public class CliTests
     {
         const string GameBar = "\"HKCU\\Software\\Microsoft\\GameBar\" /v AutoGameModeEnabled";
-        static readonly string Exe = Path.Combine(Box.Root, "out", "uitest", "GALTEREN_V2_UITEST.exe");
 
         static long Now() { return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds; }
         static string F(Box box, string name) { return Path.Combine(box.Data, name); }
@@ -30,8 +29,8 @@ namespace Galteren.Tests
             string before = Reg(box);
             Assert.Equal(0, box.Engine(null, "apply", "gamedvr,gamemode,sysresp"));
             string when = DateTime.UtcNow.AddHours(2).ToString("o");
-            Assert.Equal(0, box.Engine(null, "trial-task", when, Exe));
-            Assert.Equal(0, box.Engine(null, "trial-task", when, Exe, "remind"));
+            Assert.Equal(0, box.Engine(null, "trial-task", when, box.Exe));
+            Assert.Equal(0, box.Engine(null, "trial-task", when, box.Exe, "remind"));
             Assert.Equal(2, box.Win("tasks").Count);
             return before;
         }
@@ -100,7 +99,7 @@ namespace Galteren.Tests
                 string state = File.ReadAllText(box.WinState);
                 var files = Directory.GetFiles(box.Data).Select(Path.GetFileName).OrderBy(n => n).ToList();
                 // Preview always ends in a dialog: it is closed once the result is logged.
-                using (var p = Process.Start(box.Psi("mono", Box.Q(Exe) + " --preview-uninstall")))
+                using (var p = Process.Start(box.Psi("mono", Box.Q(box.Exe) + " --preview-uninstall")))
                 {
                     try { Until(() => box.Log.Contains("SETUP uninstall: 3 settings would be restored (preview)"), 60); }
                     finally { if (!p.HasExited) p.Kill(); }
@@ -122,7 +121,7 @@ namespace Galteren.Tests
                 try
                 {
                     File.WriteAllText(F(box, "lasso.json"), "{\"enabled\":true,\"rules\":[{\"exe\":\"lassoprobe.exe\",\"priority\":\"High\"}]}");
-                    helper = Process.Start(box.Psi("mono", Box.Q(Exe) + " --lasso"));
+                    helper = Process.Start(box.Psi("mono", Box.Q(box.Exe) + " --lasso"));
                     Until(() => Nice(target.Id) < 0, 30);
                     File.WriteAllText(F(box, "lasso.json"), "{\"enabled\":false,\"rules\":[{\"exe\":\"lassoprobe.exe\",\"priority\":\"High\"}]}");
                     Assert.True(helper.WaitForExit(15000));
@@ -155,11 +154,11 @@ namespace Galteren.Tests
             using (var box = new Box())
             {
                 var at = DateTime.Now.AddDays(1).AddSeconds(30);
-                Assert.Equal(0, box.Engine(null, "trial-task", at.ToUniversalTime().ToString("o"), Exe, "remind"));
+                Assert.Equal(0, box.Engine(null, "trial-task", at.ToUniversalTime().ToString("o"), box.Exe, "remind"));
                 var t = (Dictionary<string, object>)box.Win("tasks")["\\GALTEREN\\TrialRemind"];
-                Assert.Equal(Box.Q(Exe) + " --trial-remind", t["command"]);
+                Assert.Equal(Box.Q(box.Exe) + " --trial-remind", t["command"]);
                 Assert.Equal(at.AddMinutes(1).ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture), t["sd"] + " " + t["st"]);
-                Assert.Equal(0, box.Engine(null, "trial-task", at.ToUniversalTime().ToString("o"), Exe));
+                Assert.Equal(0, box.Engine(null, "trial-task", at.ToUniversalTime().ToString("o"), box.Exe));
                 Assert.Equal(0, box.Engine(null, "trial-task-remove"));
                 Assert.Empty(box.Win("tasks"));
             }

@@ -20,6 +20,7 @@ namespace Galteren.Tests
         public readonly string Home = Path.Combine(Path.GetTempPath(), "galteren-test-" + Guid.NewGuid().ToString("N"));
         public string AppDir = Path.Combine(Root, "out", "uitest");
         public string Api = "http://127.0.0.1:" + FreePort();   // nothing listens unless a test starts the server
+        public string Exe { get { return Path.Combine(AppDir, "GALTEREN_V2_UITEST.exe"); } }
         public string Data { get { return Path.Combine(Home, "data", "GALTEREN_UITEST"); } }
         public string WinState { get { return Path.Combine(Home, "winstate.json"); } }
         public Box() { Directory.CreateDirectory(Data); }
@@ -43,7 +44,7 @@ namespace Galteren.Tests
         // One switch of the program, run to its end.
         public int Cli(string args, int seconds = 120)
         {
-            using (var p = Process.Start(Psi("mono", Q(Path.Combine(AppDir, "GALTEREN_V2_UITEST.exe")) + " " + args)))
+            using (var p = Process.Start(Psi("mono", Q(Exe) + " " + args)))
             {
                 p.StandardOutput.ReadToEndAsync(); p.StandardError.ReadToEndAsync();
                 if (!p.WaitForExit(seconds * 1000)) { p.Kill(); throw new TimeoutException(args); }
@@ -95,7 +96,7 @@ namespace Galteren.Tests
         public App Start()
         {
             port = FreePort();
-            var psi = Psi("mono", Q(Path.Combine(AppDir, "GALTEREN_V2_UITEST.exe")));
+            var psi = Psi("mono", Q(Exe));
             psi.EnvironmentVariables["GALTEREN_WV2_PORT"] = port.ToString();
             proc = Process.Start(psi);
             proc.StandardError.ReadToEndAsync();

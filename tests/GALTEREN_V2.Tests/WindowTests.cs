@@ -110,6 +110,7 @@ namespace Galteren.Tests
                 Assert.Equal(0, box.Engine(null, "undo"));
                 Assert.Contains("0x0", box.Reg("query " + GameBar + " /v AutoGameModeEnabled"));
                 Assert.StartsWith("1:", box.Reg("query " + Dvr));
+                Assert.Equal(before, File.ReadAllText(box.WinState));
                 Assert.False(File.Exists(Path.Combine(box.Data, "yedek.json")));
                 Assert.False(File.Exists(Path.Combine(box.Data, "applied.json")));
             }

@@ -18,8 +18,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2EnvironmentOptions
     {
-        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments) { AdditionalBrowserArguments = additionalBrowserArguments; }
-        public string AdditionalBrowserArguments { get; set; }
+        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments) { }
     }
 
     public class CoreWebView2Environment
@@ -56,17 +55,14 @@ namespace Microsoft.Web.WebView2.Core
         public string Uri { get; internal set; }
         public bool Cancel { get; set; }
     }
-    public class CoreWebView2NavigationCompletedEventArgs : EventArgs
-    {
-        public bool IsSuccess { get; internal set; }
-    }
+    public class CoreWebView2NavigationCompletedEventArgs : EventArgs { }
 
     public class CoreWebView2
     {
         // Defines the WebView2 page API on top of fetch and EventSource; posts keep their order.
         const string Bridge = "<script>(function(){var ls=[],q=Promise.resolve();window.chrome=window.chrome||{};" +
             "window.chrome.webview={postMessage:function(o){var b=JSON.stringify(o);q=q.then(function(){return fetch('/__post',{method:'POST',body:b})}).catch(function(){})}," +
-            "addEventListener:function(t,f){if(t==='message')ls.push(f)},removeEventListener:function(t,f){var i=ls.indexOf(f);if(i>=0)ls.splice(i,1)}};" +
+            "addEventListener:function(t,f){if(t==='message')ls.push(f)}};" +
             "new EventSource('/__events').onmessage=function(e){var d=JSON.parse(e.data);ls.forEach(function(f){f({data:d})})};})();</script>";
 
         readonly SynchronizationContext ui;
@@ -111,7 +107,7 @@ namespace Microsoft.Web.WebView2.Core
             page = u.AbsolutePath;
             Console.WriteLine("WebView2 stand-in: open " + Address + page + " in Chromium");
             Console.Out.Flush();
-            if (NavigationCompleted != null) NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = folder != null });
+            if (NavigationCompleted != null) NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs());
         }
 
         public void PostWebMessageAsJson(string webMessageAsJson)
