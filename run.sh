@@ -13,6 +13,8 @@ need() {
     [ -x .tools/pwsh ] || dotnet tool install --tool-path .tools PowerShell --version 7.6.10 >/dev/null
     # Stand-ins: pwsh behind the powershell.exe shim, reg and schtasks on PATH.
     export PATH="$ROOT/.tools:$ROOT/stubs/windows:$PATH"
+    # Sound device stand-in: beeps play into ALSA's null device.
+    export ALSA_CONFIG_PATH="$ROOT/stubs/sound/asound.conf"
     # Trial.cs names the shim with backslashes; Mono looks for a file of that very name.
     ln -sf WindowsPowerShell/v1.0/powershell.exe 'stubs/powershell/WindowsPowerShell\v1.0\powershell.exe'
 }
@@ -36,7 +38,7 @@ start|engine)
         exec pwsh -NoLogo -NoProfile -File out/uitest/engine.ps1 -Cmd "$@"
     fi
     export GALTEREN_API=http://127.0.0.1:${API_PORT:-8790} GALTEREN_GATE=1 GALTEREN_WV2_PORT=${PAGE_PORT:-8791}
-    python3 stubs/server/server.py "${API_PORT:-8790}" stubs/server/data.json &
+    python3 stubs/server/server.py "${API_PORT:-8790}" stubs/server/data.json out/server-state.json &
     trap 'kill $! 2>/dev/null' EXIT
     cd stubs/powershell
     xvfb-run -a mono "$ROOT/out/uitest/GALTEREN_V2_UITEST.exe" "$@"

@@ -2,13 +2,15 @@
 # Stand-in for the galteren.com API (sign-in, licence, billing, notices, updates), used on this
 # machine only. It answers as an unpaid site: licence keys and trials are refused, claims stay
 # pending. Only the test-only /test/paid route can mark a user or a claim paid.
-# Usage: python3 stubs/server/server.py PORT DATAFILE   (binds 127.0.0.1 only)
-# Users, affiliate codes, notices and the update answer come from DATAFILE; the rest is in memory.
-import html, json, re, secrets, sys, threading, time
+# Usage: python3 stubs/server/server.py PORT DATAFILE [STATEFILE]   (binds 127.0.0.1 only)
+# Users, affiliate codes, notices and the update answer come from DATAFILE. Tokens, seats and read
+# notices are kept in STATEFILE, as a website keeps its sessions; the rest is in memory.
+import html, json, os, re, secrets, sys, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
 PORT, DATA = int(sys.argv[1]), json.load(open(sys.argv[2], encoding="utf-8"))
+STATE = sys.argv[3] if len(sys.argv) > 3 else None
 USERS = DATA.get("users", [])
 CODE_TTL = 600  # device codes live 10 min
 PRICE = 2.50
@@ -19,6 +21,18 @@ seats = {}     # email -> {"holder": hw, "pcs": [{hw, label}]}
 paid = set()   # emails with V2 (only /test/paid adds)
 claims = {}    # paid claim secret -> email
 reads = {}     # email -> set of read notice ids
+if STATE and os.path.exists(STATE):
+    _s = json.load(open(STATE, encoding="utf-8"))
+    tokens.update(_s["tokens"])
+    seats.update(_s["seats"])
+    reads.update((e, set(ids)) for e, ids in _s["reads"].items())
+
+
+def save():  # caller holds L
+    if STATE:
+        with open(STATE + ".tmp", "w", encoding="utf-8") as f:
+            json.dump({"tokens": tokens, "seats": seats, "reads": {e: sorted(i) for e, i in reads.items()}}, f)
+        os.replace(STATE + ".tmp", STATE)
 
 
 def user(email):
@@ -262,12 +276,16 @@ class H(BaseHTTPRequestHandler):
         r = path[len("/api/app/"):] if path.startswith("/api/app/") else None
         with L:
             if r in PUBLIC:
-                return self.send(*PUBLIC[r](self, b))
+                res = PUBLIC[r](self, b)
+                save()
+                return self.send(*res)
             if r in BEARER:
                 t = tokens.get(self.token())
                 if not t:
                     return self.send(401, {"error": "Sign in again."})
-                return self.send(*BEARER[r](self, b, user(t["email"]), t))
+                res = BEARER[r](self, b, user(t["email"]), t)
+                save()
+                return self.send(*res)
             if path == "/test/paid":
                 return self.send(*t_paid(self, b))
         self.send(404, {"error": "Not found."})

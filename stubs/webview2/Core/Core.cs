@@ -59,11 +59,12 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2
     {
-        // Defines the WebView2 page API on top of fetch and EventSource; posts keep their order.
-        const string Bridge = "<script>(function(){var ls=[],q=Promise.resolve();window.chrome=window.chrome||{};" +
+        // Defines the WebView2 page API on top of fetch and EventSource; posts keep their order and
+        // wait for the stream to open, so a reloaded page is listening before its first post.
+        const string Bridge = "<script>(function(){var ls=[],go,q=new Promise(function(f){go=f}),es=new EventSource('/__events');window.chrome=window.chrome||{};" +
             "window.chrome.webview={postMessage:function(o){var b=JSON.stringify(o);q=q.then(function(){return fetch('/__post',{method:'POST',body:b})}).catch(function(){})}," +
             "addEventListener:function(t,f){if(t==='message')ls.push(f)}};" +
-            "new EventSource('/__events').onmessage=function(e){var d=JSON.parse(e.data);ls.forEach(function(f){f({data:d})})};})();</script>";
+            "es.onopen=function(){go()};es.onmessage=function(e){var d=JSON.parse(e.data);ls.forEach(function(f){f({data:d})})};})();</script>";
 
         readonly SynchronizationContext ui;
         readonly HttpListener http = new HttpListener();
