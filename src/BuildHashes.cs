@@ -11,7 +11,7 @@ namespace Galteren {
         /// </summary>
         public static readonly string[][] Files = {
             new[] { "engine.ps1", "529df2d09bc43bf3bae4f1a154326dad9100a6c9a3e56b93f23bc476ccf94df0" },
-            new[] { "ui\\index.html", "074b7e94dc3b537ed69fa6937b30dadaddcb6de30a41ab169a5e0771f791cc89" },
+            new[] { "ui\\index.html", "049ea6567fcdf1906e3ff05f288d0ac029c543d160797583b600c01b2ac89a9a" },
         };
     }
 }

@@ -81,8 +81,8 @@ namespace Galteren.Tests
                 app.Start();
                 Assert.Equal("ok", At(SignIn(app), "account", "seat", "state"));
 
-                var other = Call(server, "/api/app/login", new { email = "demo@example.com", password = "demo1234", hw = "other-pc", label = "Other" });
-                Call(server, "/api/app/seat/move", new { hw = "other-pc", label = "Other" }, (string)other["token"]);
+                var other = server.Post("/api/app/login", new { email = "demo@example.com", password = "demo1234", hw = "other-pc", label = "Other" });
+                server.Post("/api/app/seat/move", new { hw = "other-pc", label = "Other" }, (string)other["token"]);
                 var s = St(app, "refresh", null, x => (bool)x["seat_reverted"]);
                 Assert.Equal("locked", At(s, "account", "seat", "state"));
                 Assert.StartsWith("1:", app.Reg("query " + Dvr));
@@ -275,16 +275,5 @@ namespace Galteren.Tests
         }
 
         static string Get(string url) { using (var wc = new WebClient()) return wc.DownloadString(url); }
-
-        // A server call as another PC would make it, with its own bearer token.
-        static Dictionary<string, object> Call(Server server, string path, object body, string token = null)
-        {
-            using (var wc = new WebClient())
-            {
-                wc.Headers["Content-Type"] = "application/json";
-                if (token != null) wc.Headers["Authorization"] = "Bearer " + token;
-                return Box.J.Deserialize<Dictionary<string, object>>(wc.UploadString(server.Url + path, Box.J.Serialize(body)));
-            }
-        }
     }
 }

@@ -201,9 +201,15 @@ namespace Galteren.Tests
                 { UseShellExecute = false, RedirectStandardOutput = true });
             proc.StandardOutput.ReadLine();
         }
-        public string Post(string path, object body)
+        // A call as another PC or a test would make it, with its own bearer token if given.
+        public Dictionary<string, object> Post(string path, object body, string token = null)
         {
-            using (var wc = new WebClient()) { wc.Headers["Content-Type"] = "application/json"; return wc.UploadString(Url + path, Box.J.Serialize(body)); }
+            using (var wc = new WebClient())
+            {
+                wc.Headers["Content-Type"] = "application/json";
+                if (token != null) wc.Headers["Authorization"] = "Bearer " + token;
+                return Box.J.Deserialize<Dictionary<string, object>>(wc.UploadString(Url + path, Box.J.Serialize(body)));
+            }
         }
         public void Dispose() { try { proc.Kill(); } catch { } }
     }
