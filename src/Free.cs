@@ -188,33 +188,40 @@ namespace Galteren {
             // Polls every 5 s for up to 30 min, about 360 requests at most.
             var end = DateTime.UtcNow.AddMinutes(30);
             bool asked = false;
-            while (!c.IsCancellationRequested && DateTime.UtcNow < end) {
-                // WaitOne returns true on cancel, so Stop ends the loop without waiting out the 5
-                // s.
-                if (c.Token.WaitHandle.WaitOne(5000)) return;
-                int status;
-                var res = Account.CallRaw("/api/app/claim", new Dictionary<string, object> {
-                    { "claim", claim }, { "label", Environment.MachineName }, { "hw", Account.HwId() }, { "lang", lang ?? "en" }
-                }, out status);
-                // Rechecked after the request so a stopped poll never signs in or posts.
-                if (c.IsCancellationRequested) return;
-                if (status == 200 && res != null && res.ContainsKey("token")) {
-                    // Deleted first so a used secret is never reused.
-                    Del(ClaimFile);
-                    Account.SignedInFromClaim(f, S(res, "token"), res.ContainsKey("account") ? res["account"] : null);
-                    Post(f, "claimed", new Dictionary<string, object>
-                        { { "new_user", S(res, "new_user") == "True" }, { "email_hint", S(res, "email_hint") } });
-                    Ev("unlocked", -1);
-                    return;
+            try {
+                while (!c.IsCancellationRequested && DateTime.UtcNow < end) {
+                    // WaitOne returns true on cancel, so Stop ends the loop without waiting out the 5
+                    // s.
+                    if (c.Token.WaitHandle.WaitOne(5000)) return;
+                    int status;
+                    var res = Account.CallRaw("/api/app/claim", new Dictionary<string, object> {
+                        { "claim", claim }, { "label", Environment.MachineName }, { "hw", Account.HwId() }, { "lang", lang ?? "en" }
+                    }, out status);
+                    // Rechecked after the request so a stopped poll never signs in or posts.
+                    if (c.IsCancellationRequested) return;
+                    if (status == 200 && res != null && res.ContainsKey("token")) {
+                        // Deleted first so a used secret is never reused.
+                        Del(ClaimFile);
+                        Account.SignedInFromClaim(f, S(res, "token"), res.ContainsKey("account") ? res["account"] : null);
+                        Post(f, "claimed", new Dictionary<string, object>
+                            { { "new_user", S(res, "new_user") == "True" }, { "email_hint", S(res, "email_hint") } });
+                        Ev("unlocked", -1);
+                        return;
+                    }
+                    // The sign-in prompt is posted at most once per poll loop.
+                    if (status == 200 && res != null && S(res, "signin") == "True" && !asked) {
+                        asked = true;
+                        Post(f, "claim-signin", new Dictionary<string, object> { { "email_hint", S(res, "email_hint") } });
+                    }
+                    // Only 400 and 410 end the claim. Other statuses, including network failure, keep
+                    // polling.
+                    if (status == 410 || status == 400) { Del(ClaimFile); Post(f, "claim-end", new Dictionary<string, object> { { "code", S(res, "code") } }); return; }
                 }
-                // The sign-in prompt is posted at most once per poll loop.
-                if (status == 200 && res != null && S(res, "signin") == "True" && !asked) {
-                    asked = true;
-                    Post(f, "claim-signin", new Dictionary<string, object> { { "email_hint", S(res, "email_hint") } });
-                }
-                // Only 400 and 410 end the claim. Other statuses, including network failure, keep
-                // polling.
-                if (status == 410 || status == 400) { Del(ClaimFile); Post(f, "claim-end", new Dictionary<string, object> { { "code", S(res, "code") } }); return; }
+            } finally {
+                // Each loop disposes its own source and wait handle. One that ran its 30 min stays in
+                // poll, so Resume does not restart it; any other leaves poll first, so Stop never
+                // cancels a disposed source.
+                lock (Gate) if (c.IsCancellationRequested || DateTime.UtcNow < end) { if (poll == c) poll = null; c.Dispose(); }
             }
         }
 
