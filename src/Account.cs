@@ -584,41 +584,48 @@ namespace Galteren {
       // loop checks its own cancellation, not the new flow.
       lock (Gate) { if (flow != null) flow.Cancel(); flow = cts = new CancellationTokenSource(); }
       Task.Run(() => {
-        int st;
-        Dictionary<string, object> start = Call("/api/app/start",
-          new Dictionary<string, object> { {"label", Label()} }, null, out st);
-        if (st != 200 || start == null || !start.ContainsKey("device_code")) {
-          SendError(f, st == 0 ? NoConn() : (Str(start,"error").Length>0 ? Str(start,"error") : "Could not start sign-in. Try again."));
-          return;
-        }
-        string device = Str(start, "device_code"), url = Str(start, "url");
-        // The poll interval is at least 2 s; a missing or non-numeric value gives 3 s.
-        int interval = 3; try { interval = Math.Max(2, Convert.ToInt32(start["interval"])); } catch { }
-
-        f.PostObj(new Dictionary<string, object> { {"type", "acct"}, {"ev", "code"},
-          {"code", Str(start, "user_code")}, {"url", url} });
-        if (url.StartsWith(Api + "/")) {  // provenance: only OUR confirm page, never an arbitrary URL the server returns
-          try { Process p = new Process(); p.StartInfo = new ProcessStartInfo(url) { UseShellExecute = true }; p.Start(); } catch { }
-        }
-
-        // Polling stops after 10 minutes, even with no answer from the server.
-        DateTime until = DateTime.UtcNow.AddMinutes(10);
-        while (!cts.IsCancellationRequested && DateTime.UtcNow < until) {
-          // WaitOne returns true as soon as the source is cancelled, so the loop exits without
-          // waiting out the interval.
-          if (cts.Token.WaitHandle.WaitOne(interval * 1000)) return;
-          Dictionary<string, object> poll = Call("/api/app/poll",
-            new Dictionary<string, object> { {"device_code", device}, {"hw", HwId()}, {"label", Label()} }, null, out st);
-          // A poll answer arriving after cancellation is thrown away and never saved.
-          if (cts.IsCancellationRequested) return;
-          if (st == 200 && poll != null && poll.ContainsKey("token")) {
-            Save(Convert.ToString(poll["token"]), poll.ContainsKey("account") ? poll["account"] : null);
-            SendState(f, true, poll.ContainsKey("account") ? poll["account"] : null, false, Now(), null);
+        try {
+          int st;
+          Dictionary<string, object> start = Call("/api/app/start",
+            new Dictionary<string, object> { {"label", Label()} }, null, out st);
+          if (st != 200 || start == null || !start.ContainsKey("device_code")) {
+            SendError(f, st == 0 ? NoConn() : (Str(start,"error").Length>0 ? Str(start,"error") : "Could not start sign-in. Try again."));
             return;
           }
-          if (st == 410) { SendError(f, "The code expired. Click \"Sign in with browser\" again."); return; }
+          string device = Str(start, "device_code"), url = Str(start, "url");
+          // The poll interval is at least 2 s; a missing or non-numeric value gives 3 s.
+          int interval = 3; try { interval = Math.Max(2, Convert.ToInt32(start["interval"])); } catch { }
+
+          f.PostObj(new Dictionary<string, object> { {"type", "acct"}, {"ev", "code"},
+            {"code", Str(start, "user_code")}, {"url", url} });
+          if (url.StartsWith(Api + "/")) {  // provenance: only OUR confirm page, never an arbitrary URL the server returns
+            try { Process p = new Process(); p.StartInfo = new ProcessStartInfo(url) { UseShellExecute = true }; p.Start(); } catch { }
+          }
+
+          // Polling stops after 10 minutes, even with no answer from the server.
+          DateTime until = DateTime.UtcNow.AddMinutes(10);
+          while (!cts.IsCancellationRequested && DateTime.UtcNow < until) {
+            // WaitOne returns true as soon as the source is cancelled, so the loop exits without
+            // waiting out the interval.
+            if (cts.Token.WaitHandle.WaitOne(interval * 1000)) return;
+            Dictionary<string, object> poll = Call("/api/app/poll",
+              new Dictionary<string, object> { {"device_code", device}, {"hw", HwId()}, {"label", Label()} }, null, out st);
+            // A poll answer arriving after cancellation is thrown away and never saved.
+            if (cts.IsCancellationRequested) return;
+            if (st == 200 && poll != null && poll.ContainsKey("token")) {
+              Save(Convert.ToString(poll["token"]), poll.ContainsKey("account") ? poll["account"] : null);
+              SendState(f, true, poll.ContainsKey("account") ? poll["account"] : null, false, Now(), null);
+              return;
+            }
+            if (st == 410) { SendError(f, "The code expired. Click \"Sign in with browser\" again."); return; }
+          }
+          if (!cts.IsCancellationRequested) SendError(f, "The code expired. Click \"Sign in with browser\" again.");
+        } finally {
+          // Each attempt disposes its own source and wait handle, leaving flow first so a later
+          // cancel never reaches a disposed one.
+          lock (Gate) { if (flow == cts) flow = null; }
+          cts.Dispose();
         }
-        if (!cts.IsCancellationRequested) SendError(f, "The code expired. Click \"Sign in with browser\" again.");
       });
     }
     private static void Logout(MainForm f) {
