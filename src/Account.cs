@@ -52,11 +52,11 @@ namespace Galteren {
     private static CancellationTokenSource flow;      // current browser sign-in attempt
     private static readonly object Gate = new object();
     static Account() {
-      // Allow TLS 1.2 and, where the OS has it, TLS 1.3 (12288, not named in .NET 4.5).
-      try { System.Net.ServicePointManager.SecurityProtocol |=
-            SecurityProtocolType.Tls12 | (System.Net.SecurityProtocolType)12288; } catch {
-        // If adding the raw value 12288 throws, only TLS 1.2 is added.
-        System.Net.ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+      // Allow TLS 1.2 and, where the OS has it, TLS 1.3.
+      try { ServicePointManager.SecurityProtocol |=
+            SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; } catch {
+        // If the runtime refuses TLS 1.3, only TLS 1.2 is added.
+        ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
       }
     }
     /// <summary>
@@ -469,18 +469,18 @@ namespace Galteren {
 
     private static Dictionary<string, object> Call(string path, Dictionary<string, object> body, string token, out int status) {
       // On a connection failure, force TLS 1.2 for the process and retry once.
-      Dictionary<string, object> r = Call1(path, body, token, out status);
+      Dictionary<string, object> r = CallOnce(path, body, token, out status);
       // Status 0 means no HTTP answer at all. Only then is the request retried; HTTP error codes
       // are returned as they are.
       if (status != 0) return r;
       // This assigns rather than adds, so TLS 1.2 becomes the only protocol for the whole process,
       // including all later calls.
-      try { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; }
+      try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
       catch { }
-      return Call1(path, body, token, out status);
+      return CallOnce(path, body, token, out status);
     }
 
-    private static Dictionary<string, object> Call1(string path, Dictionary<string, object> body, string token, out int status) {
+    private static Dictionary<string, object> CallOnce(string path, Dictionary<string, object> body, string token, out int status) {
       try {
         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Api + path);
         req.Method = "POST"; req.ContentType = "application/json"; req.Accept = "application/json";
@@ -632,7 +632,7 @@ namespace Galteren {
       Dictionary<string, object> stored = Load();
       string token = Str(stored, "token");
       // Server logout is best effort; local data is cleared whatever the answer.
-      if (token.Length > 0 && !token.StartsWith(OfflinePrefix)) { int s2; Call("/api/app/logout", null, token, out s2); }
+      if (token.Length > 0 && !token.StartsWith(OfflinePrefix)) { int st; Call("/api/app/logout", null, token, out st); }
       Clear();
       SendState(f, false, null, false, 0, null);
     }
