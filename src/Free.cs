@@ -174,13 +174,13 @@ namespace Galteren {
             // sent while that is under way still ends this poll.
             lock (Gate) { if (poll != null) poll.Cancel(); poll = c = new CancellationTokenSource(); }
             if (open) {
-                string[] ok = { "en", "tr", "de", "fr", "az", "ru" };
+                string[] langs = { "en", "tr", "de", "fr", "az", "ru" };
                 // Only listed languages go into the URL path. The raw lang is still sent in the
                 // poll body.
-                string L = Array.IndexOf(ok, lang) >= 0 ? lang : "en";
+                string urlLang = Array.IndexOf(langs, lang) >= 0 ? lang : "en";
                 string code = AffCode();
                 // code needs no escaping because CleanCode leaves only A–Z and 0–9.
-                string url = Account.ApiUrl + "/" + L + "/v2/?src=app&claim=" + Uri.EscapeDataString(claim)
+                string url = Account.ApiUrl + "/" + urlLang + "/v2/?src=app&claim=" + Uri.EscapeDataString(claim)
                     + (code.Length > 0 ? "&ref=" + code : "") + "#buy";
                 try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
                 Ev("claim_open", -1);
