@@ -48,10 +48,7 @@ namespace Galteren
             // Engine payloads can be several MB - raise the 2 MB default well past any real payload.
             json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
             jobs = new Dictionary<int, Process>();
-            {
-                byte[] icoData = null;
-                try { icoData = Program.Res("app.ico"); if (icoData != null) Icon = new Icon(new MemoryStream(icoData)); } catch { }
-            }
+            try { byte[] ico = Program.Res("app.ico"); if (ico != null) Icon = new Icon(new MemoryStream(ico)); } catch { }
             // Size the UI to the system display scaling first (100% -> 1200x760; 200% -> 2400x1520),
             // then shrink it to fit the working area if needed; the WebView2 zoom follows (fit).
             float dpiScale = 1f;
@@ -63,9 +60,9 @@ namespace Galteren
             {
                 // Example at 200% on a 1920x1040 working area: 2400x1520 is scaled by min(0.8,
                 // 0.684) x 0.96 = 0.657, giving 1576x998 and a zoom of 0.657.
-                float f2 = Math.Min((float)wa.Width / ClientSize.Width, (float)wa.Height / ClientSize.Height) * 0.96f;
-                ClientSize = new Size((int)(ClientSize.Width * f2), (int)(ClientSize.Height * f2));
-                fit = f2;
+                float shrink = Math.Min((float)wa.Width / ClientSize.Width, (float)wa.Height / ClientSize.Height) * 0.96f;
+                ClientSize = new Size((int)(ClientSize.Width * shrink), (int)(ClientSize.Height * shrink));
+                fit = shrink;
             }
             web = new Microsoft.Web.WebView2.WinForms.WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.FromArgb(8, 9, 11) };
             Controls.Add(web);

@@ -37,7 +37,7 @@ namespace Galteren {
         static extern bool SetForegroundWindow(IntPtr h);
 
         // Per-monitor DPI awareness (v2) where available, otherwise system DPI awareness.
-        private static void SetProcessDPIAware2() { try { if (SetProcessDpiAwarenessContext(new IntPtr(-4))) return; } catch { } SetProcessDPIAware(); }
+        private static void SetDpiAwareness() { try { if (SetProcessDpiAwarenessContext(new IntPtr(-4))) return; } catch { } SetProcessDPIAware(); }
 
         // Folder of the WebView2 native loader for the current architecture.
         public static string LoaderDir {
@@ -52,7 +52,7 @@ namespace Galteren {
         [STAThread]
         static void Main(string[] args) {
             // This must run before any window is created to take effect.
-            try { SetProcessDPIAware2(); } catch {}
+            try { SetDpiAwareness(); } catch {}
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 

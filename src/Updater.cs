@@ -205,12 +205,12 @@ internal static class Updater {
                 var done = new System.Threading.ManualResetEvent(false);
                 ni.BalloonTipClicked += (s, e) => { try { Process.Start(new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = true }); } catch { } done.Set(); };
                 ni.BalloonTipClosed += (s, e) => done.Set();
-                string body2 = (body ?? "").Trim();
+                string text = (body ?? "").Trim();
                 // 247 characters plus "..." keeps the body at 250.
-                if (body2.Length > 250) body2 = body2.Substring(0, 247) + "...";
+                if (text.Length > 250) text = text.Substring(0, 247) + "...";
                 // ShowBalloonTip rejects empty text, so a single space stands in for an empty
                 // body.
-                ni.ShowBalloonTip(10000, title.Length > 60 ? title.Substring(0, 60) : title, body2.Length == 0 ? " " : body2, ToolTipIcon.Info);
+                ni.ShowBalloonTip(10000, title.Length > 60 ? title.Substring(0, 60) : title, text.Length == 0 ? " " : text, ToolTipIcon.Info);
                 var t = new System.Windows.Forms.Timer { Interval = 300 };
                 var sw = System.Diagnostics.Stopwatch.StartNew();
                 // Polls every 300 ms. The loop ends on click, on close, or after 14 s, a little
